@@ -70,10 +70,17 @@ namespace Zaltario.UDMAPI
             }
 
             // Both strings go through ToUTF8 so the native side receives null-terminated UTF-8.
-            // The command list is not cleared here, so a second Commit resends the same commands.
-            return Client.UCommitChanges(
+            bool committed = Client.UCommitChanges(
                 MarshallUtils.ToUTF8("UDMAPI"),
                 MarshallUtils.ToUTF8(JsonConvert.SerializeObject(this.commands)));
+
+            // Only a successful commit empties the batch, so a failed one can be retried.
+            if (committed)
+            {
+                this.commands.Clear();
+            }
+
+            return committed;
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace Zaltario.UDMAPI
           // GetBuffer returns the whole backing array, which may be longer than the written data,
           // so the length passed is stream.Length rather than the array's size. The writer is
           // still open here, so any bytes it holds unflushed would not be counted.
-          return USetPropertyValue(Encoding.UTF8.GetBytes(this.property), stream.GetBuffer(), (int) stream.Length, Encoding.UTF8.GetBytes(value.ToString()));
+          return USetPropertyValue(MarshallUtils.ToUTF8(this.property), stream.GetBuffer(), (int) stream.Length, MarshallUtils.ToUTF8(value.ToString()));
         }
       }
     }
@@ -41,7 +41,7 @@ namespace Zaltario.UDMAPI
         using (UNET.Marshalling.UBinaryWriter writer = new UNET.Marshalling.UBinaryWriter(stream))
         {
           new ZaltarioMarshalling.System.Collections.Generic.List<string, ZaltarioMarshalling.System.String>().Marshall(writer, row.ToKeyList());
-          return UDeletePropertyValue(Encoding.UTF8.GetBytes(this.property), stream.GetBuffer(), (int) stream.Length);
+          return UDeletePropertyValue(MarshallUtils.ToUTF8(this.property), stream.GetBuffer(), (int) stream.Length);
         }
       }
     }

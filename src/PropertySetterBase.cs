@@ -1,9 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
 using System.IO;
 using static Zaltario.UDMAPI.Client;
-using Zaltario.UDMAPI;
 
 namespace Zaltario.UDMAPI
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UNET.Marshalling;
-using Zaltario.UBase;
 
 
 

@@ -150,7 +150,7 @@ namespace Zaltario.UDMAPI
                 return false;
             }
 
-            return this.Add(setter, row, ToJson((Zaltario.UBase.IObject)value));
+            return this.Add(setter, row, ToJson(value));
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace Zaltario.UDMAPI
 
         public bool GetData(out DataType data)
         {
-            int bufferSize = 0;
+            int bufferSize;
             // bufferSize is filled by the native call and is only valid when the returned pointer
             // is non-zero.
             IntPtr bufferData = Client.UGetBufferData(handle, out bufferSize);
@@ -56,7 +56,6 @@ namespace Zaltario.UDMAPI
             using (var stream = new MemoryStream(dataBytes))
             using (var reader = new UBinaryReader(stream))
             {
-                data = default(DataType);
                 // A new Marshaller is created per call; the new() constraint requires a
                 // parameterless constructor.
                 new Marshaller().Unmarshall(reader, out data);
@@ -104,7 +103,7 @@ namespace Zaltario.UDMAPI
             this.Dispose(true);
 
             // The handle is already released, so the finalizer is no longer needed.
-            System.GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
         }
     }
 }

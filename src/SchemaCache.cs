@@ -37,7 +37,16 @@ namespace Zaltario.UDMAPI
 					if (schema == null)
 					{
 						T created = SchemaReflection<T>.Create();
-						SchemaReflection<T>.Connect(created, cellName);
+						try
+						{
+							SchemaReflection<T>.Connect(created, cellName);
+						}
+						catch
+						{
+							// A failed connect disposes the unused instance, so retries leak nothing.
+							((IDisposable)created).Dispose();
+							throw;
+						}
 						// Assigned only after Connect succeeds, so a failed connect leaves the
 						// field null and the next call retries from scratch.
 						schema = created;

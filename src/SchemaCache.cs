@@ -16,7 +16,7 @@ namespace Zaltario.UDMAPI
 	/// Holds one lazily connected schema per type and cell; a null cellName means the globally
 	/// served instance.
 	/// </summary>
-	internal sealed class SchemaHolder<T> where T : class
+	internal sealed class SchemaHolder<T> where T : class, IDisposable
 	{
 		private readonly string cellName;
 		private readonly object gate = new object();
@@ -44,7 +44,7 @@ namespace Zaltario.UDMAPI
 						catch
 						{
 							// A failed connect disposes the unused instance, so retries leak nothing.
-							((IDisposable)created).Dispose();
+							created.Dispose();
 							throw;
 						}
 						// Assigned only after Connect succeeds, so a failed connect leaves the
